@@ -47,8 +47,7 @@ namespace Unzipper
             InitializeComponent();
 
             // Relative paths here and in DoWork resolve against the current working directory.
-            bool exists = File.Exists(SdkFileName);
-            if (!exists)
+            if (!File.Exists(SdkFileName))
             {
                 Log(string.Format("Could not find '{0}'.", SdkFileName));
                 SetIsDone();
@@ -56,24 +55,21 @@ namespace Unzipper
             }
             Log(string.Format("Found '{0}'.", SdkFileName));
 
-            exists = Directory.Exists("binaries");
-            if (!exists)
+            if (!Directory.Exists("binaries"))
             {
                 Log("Could not find 'binaries' directory.");
                 SetIsDone();
                 return;
             }
 
-            exists = Directory.Exists("configurations");
-            if (!exists)
+            if (!Directory.Exists("configurations"))
             {
                 Log("Could not find 'configurations' directory.");
                 SetIsDone();
                 return;
             }
 
-            exists = File.Exists("bluetooth_sdk_differences.zip");
-            if (!exists)
+            if (!File.Exists("bluetooth_sdk_differences.zip"))
             {
                 Log("Could not find 'bluetooth_sdk_differences.zip'.");
                 SetIsDone();
@@ -136,15 +132,13 @@ namespace Unzipper
 
             // Both targets must be absent. Extraction fails on files that already exist, and
             // Directory.Move fails when its destination exists.
-            var exists = Directory.Exists("sdk");
-            if (exists)
+            if (Directory.Exists("sdk"))
             {
                 Log("Bluetooth SDK directory 'sdk' already exists. Please remove.");
                 return SetIsDone();
             }
 
-            exists = Directory.Exists(SdkFileBaseName);
-            if (exists)
+            if (Directory.Exists(SdkFileBaseName))
             {
                 Log(string.Format("Bluetooth SDK directory '{0}' already exists. Please remove.", SdkFileBaseName));
                 return SetIsDone();
@@ -184,8 +178,7 @@ namespace Unzipper
             {
                 try
                 {
-                    var d = new DirectoryInfo("binaries/EasyStandalone");
-                    d.Delete(true); //true means delete recursively.
+                    new DirectoryInfo("binaries/EasyStandalone").Delete(true); //true means delete recursively.
                 }
                 catch (Exception e)
                 {
@@ -242,8 +235,7 @@ namespace Unzipper
 
             // Compares the digests element by element. Using == on arrays would compare references
             // and never match.
-            bool Md5Valid = StructuralComparisons.StructuralEqualityComparer.Equals(ComputedMd5Hash, ExpectedMd5Sum);
-            if (!Md5Valid)
+            if (!StructuralComparisons.StructuralEqualityComparer.Equals(ComputedMd5Hash, ExpectedMd5Sum))
             {
                 throw new Exception("unexpected MD5 checksum");
             }
@@ -260,9 +252,7 @@ namespace Unzipper
             {
                 if (entry.FullName.Equals(ZipName, StringComparison.OrdinalIgnoreCase))
                 {
-                    Stream stream = entry.Open();
-                    ZipArchive SubArchive = new ZipArchive(stream);
-                    return SubArchive;
+                    return new ZipArchive(entry.Open());
                 }
             }
             return null;
