@@ -74,7 +74,6 @@ namespace Unzipper
                 Log("Could not find 'bluetooth_sdk_differences.zip'.");
                 SetIsDone();
             }
-            return;
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
@@ -86,12 +85,12 @@ namespace Unzipper
             }
 
             var backgroundWorker = new BackgroundWorker();
-            backgroundWorker.DoWork += new DoWorkEventHandler((sender1, e1) => e1.Result = DoWork());
-            backgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler((sender1, e1) => {
+            backgroundWorker.DoWork += (sender1, e1) => e1.Result = DoWork();
+            backgroundWorker.RunWorkerCompleted += (sender1, e1) => {
                 // Every path through DoWork ends in SetIsDone, so the re-enabled button reads
                 // "Close".
                 notInProgress = true;
-            });
+            };
             notInProgress = false;
             backgroundWorker.RunWorkerAsync();
         }
@@ -170,7 +169,7 @@ namespace Unzipper
                 return SetIsDone();
             }
 
-            Log(string.Format("Renamed SDK directory to 'sdk'."));
+            Log("Renamed SDK directory to 'sdk'.");
 
             // Directory.Move will not replace an existing destination, so any earlier copy is
             // removed first.
@@ -199,7 +198,7 @@ namespace Unzipper
                 return SetIsDone();
             }
 
-            Log(string.Format("Moved EasyStandalone installer to 'binaries' directory."));
+            Log("Moved EasyStandalone installer to 'binaries' directory.");
 
             try
             {
