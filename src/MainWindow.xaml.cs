@@ -1,11 +1,12 @@
 using System;
+using System.Collections;
 using System.ComponentModel;
 using System.IO;
 using System.IO.Compression;
+using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
-using MD5 = System.Security.Cryptography.MD5;
-using StructuralComparisons = System.Collections.StructuralComparisons;
+using System.Windows.Threading;
 
 namespace Unzipper
 {
@@ -99,7 +100,7 @@ namespace Unzipper
         {
             // DoWork runs on a worker thread, and dependency properties may only be set on the
             // dispatcher thread. Lines are therefore queued there and appear in call order.
-            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => LogText = LogText + s + Environment.NewLine));
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => LogText = LogText + s + Environment.NewLine));
         }
 
         /// <summary>
@@ -108,7 +109,7 @@ namespace Unzipper
         /// </summary>
         private bool SetIsDone()
         {
-            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => {
+            Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => {
                 isDone = true;
                 ButtonText = "Close";
             }));
